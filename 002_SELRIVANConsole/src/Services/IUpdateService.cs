@@ -1,0 +1,13 @@
+using SELRIVANConsole.Models;
+using QuanoVex;
+
+namespace SELRIVANConsole.Services;
+
+public interface IUpdateService
+{
+    /// <summary>
+    /// Progress is reported as an int through the given IProgress, and the bool gives the result.
+    /// </summary>
+    Task<bool> FlashLocalFpkAsync(SelrivanProgrammer programmer, string fpkPath, IProgress<int> progress);
+    IReadOnlyList<FlashHistoryEntry> History { get; }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace SELRIVANConsole.Views;
+
+public partial class OverviewView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML content and adds no logic.
+    /// </summary>
+    public OverviewView()
+    {
+        InitializeComponent();
+    }
+}
