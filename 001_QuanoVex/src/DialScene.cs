@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace QuanoVex;
 
+/// <summary>Base of the dial drawing primitives.</summary>
+public abstract record DialPrim;
+
 /// <summary>Drawing primitive for dial instruments: a line segment.</summary>
 /// <param name="X1">Start X.</param>
 /// <param name="Y1">Start Y.</param>
@@ -35,6 +38,17 @@ public sealed record DialCircle(
 public sealed record DialPoly(
     IReadOnlyList<(double X, double Y)> Points,
     string Fill, string Stroke, double StrokeWidth) : DialPrim;
+
+/// <summary>Drawing primitive for dial instruments: an arc stroke around the centre.</summary>
+/// <param name="R">Radius.</param>
+/// <param name="StartDeg">Start angle, 0 = up, clockwise.</param>
+/// <param name="SweepDeg">Sweep from the start angle, clockwise.</param>
+/// <param name="Width">Stroke width.</param>
+/// <param name="Color">Stroke color.</param>
+/// <param name="Opacity">Opacity, 1 by default.</param>
+public sealed record DialArc(
+    double R, double StartDeg, double SweepDeg,
+    double Width, string Color, double Opacity = 1.0) : DialPrim;
 
 /// <summary>Drawing primitive for dial instruments: a text string.</summary>
 /// <param name="Text">Characters to draw.</param>

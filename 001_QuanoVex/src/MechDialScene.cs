@@ -80,9 +80,9 @@ namespace QuanoVex
                 prims.Add(Radial(0.675, 0.835, a0, 0.014, TextColor, 1)); // band edge lines
                 prims.Add(Radial(0.675, 0.835, a1, 0.014, TextColor, 1));
                 if (spec.BandMinLabel.Length > 0) { var p = Polar(0.905, a0);
-                    prims.Add(new DialText(spec.BandMinLabel, p.X, p.Y, 0.08, TextColor, asAnchor: true, dual: true)); }
+                    prims.Add(new DialText(spec.BandMinLabel, p.X, p.Y, 0.08, TextColor, Bold: true, Mono: true)); }
                 if (spec.BandMaxLabel.Length > 0) { var p = Polar(0.905, a1);
-                    prims.Add(new DialText(spec.BandMaxLabel, p.X, p.Y, 0.08, TextColor, asAnchor: true, dual: true)); }
+                    prims.Add(new DialText(spec.BandMaxLabel, p.X, p.Y, 0.08, TextColor, Bold: true, Mono: true)); }
             }
 
             double span = spec.ScaleMax - spec.ScaleMin;
@@ -116,7 +116,7 @@ namespace QuanoVex
                         // Invariant culture keeps the decimal separator fixed regardless of the
                         // operator's locale.
                         prims.Add(new DialText(v.ToString(spec.LabelFormat, CultureInfo.InvariantCulture),
-                                               p.X, p.Y, 0.105, LabelColor, asAnchor: false, dual: true));
+                                               p.X, p.Y, 0.105, LabelColor, Bold: false, Mono: true));
                     }
                 }
             }
@@ -149,10 +149,10 @@ namespace QuanoVex
                                                                        // the rotation center
                 new DialCircle(0, 0, 0.026, zoneColor, null, 0),        // pivot dot tracks
                                                                        // zone color
-                new DialText(spec.CenterText, 0, 0.57, 0.19, spec.Zone == MechDialZone.Idle ? LabelColor : zoneColor, asAnchor: true, dual: true),
+                new DialText(spec.CenterText, 0, 0.57, 0.19, spec.Zone == MechDialZone.Idle ? LabelColor : zoneColor, Bold: true, Mono: true),
             };
             if (spec.SubText.Length > 0)
-                center.Add(new DialText(spec.SubText, 0, 0.775, 0.1, LabelColor, asAnchor: false, dual: false));
+                center.Add(new DialText(spec.SubText, 0, 0.775, 0.1, LabelColor, Bold: false, Mono: false));
             // Order in the scene is background prims, then needle, then hub, so the hub covers the
             // needle's base.
             return new DialScene(prims, needle, ang, center);
