@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Ports;
 using Microsoft.Win32;
 using SELRIVANConsole.Models;

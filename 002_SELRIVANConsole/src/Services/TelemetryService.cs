@@ -28,12 +28,12 @@ public sealed class TelemetryService : ITelemetryService, IDisposable
             throw new InvalidOperationException("Programmer port is not open.");
 
         Product = product;
-        // MechLive restarts from empty on every Start. Only Race snapshots feed it.
+        // MechLive restarts from empty on every Start. Only Mechanical snapshots feed it.
         MechLive.Reset();
         _controller = new SelrivanController(programmer.UnderlyingPort, product);
         _controller.SnapshotReceived += s =>
         {
-            if (product == SelrivanProduct.Race)
+            if (product == SelrivanProduct.Mechanical)
                 MechLive.Update(s);
             Latest = s;
             LastSnapshotUtc = DateTimeOffset.UtcNow;

@@ -179,11 +179,11 @@ public partial class CalibrationViewModel : ObservableObject
         FaultOk = s.Fault == 0;
         FaultText = FaultOk
             ? "None"
-            : TelemetrySnapshot.FaultDisplayName(s.Fault, SelrivanProduct.Gen3);
+            : TelemetrySnapshot.FaultDisplayName(s.Fault, SelrivanProduct.Mechanical);
         // Telemetry can only upgrade the homed state: a unit that is not moving and has no fault
         // counts as homed, but it is never set back to not homed here. That happens only through
         // LoadAsync reading the diagnostics.
-        if (s.Mode != SelrivanMode.Moving && !HomedOk && FaultOk)
+        if (s.Mode != SelrivanMode.Calibrate && !HomedOk && FaultOk)
         {
             HomedOk = true;
             HomedText = "Homed";
@@ -232,18 +232,18 @@ public partial class CalibrationViewModel : ObservableObject
         OpenText = MechDial.CalHasReading(st) ? $"{st.OpenDeg:0.0}°  ({st.OpenCounts} counts)" : "—";
         UpdateDial(st, st.MinDeg, st.MaxDeg);
 
-        if (st.State == MechCalState.SetHolding)
+        if (st.State == MechCalState.Hold)
         {
             (string tone, string text) = st.Window switch
             {
-                MechCalWindow.Low => ("low", "NOT OPEN YET — keep turning the screw in"),
-                MechCalWindow.Pass => ("pass", "PASS — inside the window"),
+                MechCalWindow.NotOpen => ("low", "NOT OPEN YET — keep turning the screw in"),
+                MechCalWindow.InWindow => ("pass", "PASS — inside the window"),
                 _ => ("high", "FAIL — too far, back the screw out"),
             };
             WindowTone = tone;
             WindowText = text;
         }
-        else if (st.State == MechCalState.SetDone)
+        else if (st.State == MechCalState.Done)
         {
             WindowTone = "pass";
             WindowText = "PASS — stop set";
@@ -285,26 +285,26 @@ public partial class CalibrationViewModel : ObservableObject
                 : $"Cooldown: about {cooldownSec} s before a new session (older firmware, 2:1 estimate)";
 
         // an OK set waits for Save
-        if (st.State == MechCalState.SetDone && st.Result.Equals("OK", StringComparison.OrdinalIgnoreCase))
+        if (st.State == MechCalState.Done && st.Result.Equals("OK", StringComparison.OrdinalIgnoreCase))
             _pendingSave = true;
 
         Instruction = st.State switch
         {
-            MechCalState.Preflight =>
+            MechCalState.Off =>
                 "Engine OFF (ignition on is fine), pedal released, unit homed and no fault. Start closes the blade with light load until it is seated in the bore, then holds it there.",
-            MechCalState.Arming =>
+            MechCalState.Arm =>
                 "Rotary 12: the blade will move in 2 s.",
-            MechCalState.WaitRelease =>
+            MechCalState.Blocked =>
                 "Release the pedal (below 5 %). The valve is held open until it is released and no fault is active.",
-            MechCalState.Closing =>
+            MechCalState.Seat =>
                 "Closing the blade into the bore with light load (under 3 s)…",
-            MechCalState.SetHolding =>
+            MechCalState.Hold =>
                 $"Blade seated in the bore, held at {st.HoldDutyPct:0.0} % duty. SLOWLY turn the positive-stop set screw IN "
                 + $"to crack the blade open until the reading sits inside the green window ({st.MinDeg:0.0}–{st.MaxDeg:0.0}°), then press Done. "
                 + "If it stays at 0.0° the screw is not touching yet. Amber = too far: back the screw out.",
-            MechCalState.SetDone =>
+            MechCalState.Done =>
                 $"Set: {st.OpenDeg:0.0}°. Motor is off. Press Finish to return to normal control with the new closed stop, then Save.",
-            MechCalState.Failed =>
+            MechCalState.Timeout =>
                 f.Cooldown.FixedCooldown
                     ? "The " + MmSs(session) + " session limit was reached and the blade was released. Close, wait for the 20 s cooldown, then start again."
                     : "The session time ran out and the blade was released. Close, let it cool, then start again.",
@@ -349,12 +349,12 @@ public partial class CalibrationViewModel : ObservableObject
                    && EngineOffConfirmed && PedalOk && FaultOk && _cooldownLeft <= 0;
         // Done is offered only for console-started sessions ('H'). Rotary sessions finish on the
         // unit itself.
-        CanDone = ready && s != null && s.State == MechCalState.SetHolding
-                  && s.Window == MechCalWindow.Pass && s.Source == 'H';
+        CanDone = ready && s != null && s.State == MechCalState.Hold
+                  && s.Window == MechCalWindow.InWindow && s.Source == 'H';
         CanAbort = ready && s != null && s.MotorOn;
-        CanFinish = ready && s != null && s.State == MechCalState.SetDone;
-        // In SetDone the Finish button replaces Close, and both call Exit.
-        CanClose = ready && s != null && s.InSession && s.State != MechCalState.SetDone;
+        CanFinish = ready && s != null && s.State == MechCalState.Done;
+        // In Done the Finish button replaces Close, and both call Exit.
+        CanClose = ready && s != null && s.InSession && s.State != MechCalState.Done;
         // Save is refused during a session so the settings are stored only after control has
         // returned to normal.
         CanSave = ready && (s == null || !s.InSession);

@@ -42,12 +42,12 @@ public partial class LogsViewModel : ObservableObject
 
     /// <summary>Product whose channels are currently loaded (HC or Mech). Drives the
     /// chart's reference lines. HC is the default before a session is open.</summary>
-    public SelrivanProduct ChannelProduct { get; private set; } = SelrivanProduct.Heatsink;
+    public SelrivanProduct ChannelProduct { get; private set; } = SelrivanProduct.Hellcat;
 
     public LogsViewModel(MainViewModel main)
     {
         _main = main;
-        BuildChannels(SelrivanProduct.Heatsink, legacyThermal: false);
+        BuildChannels(SelrivanProduct.Hellcat, legacyThermal: false);
         main.Telemetry.SnapshotReceived += OnSnapshot;
     }
 
@@ -56,12 +56,12 @@ public partial class LogsViewModel : ObservableObject
     /// outputs only when <paramref name="legacyThermal"/> is set.</summary>
     private void BuildChannels(SelrivanProduct product, bool legacyThermal = false)
     {
-        // Any product other than Mech is treated as Heatsink, and the legacy flag only matters for
+        // Any product other than Mechanical is treated as Hellcat, and the legacy flag only matters for
         // Mech.
-        if (product != SelrivanProduct.Mech) product = SelrivanProduct.Heatsink;
-        if (product != SelrivanProduct.Mech) legacyThermal = false;
+        if (product != SelrivanProduct.Mechanical) product = SelrivanProduct.Hellcat;
+        if (product != SelrivanProduct.Mechanical) legacyThermal = false;
         // The Count check forces the first build even though ChannelProduct already defaults to
-        // Heatsink. Skipping the rebuild otherwise keeps the current channel objects and their
+        // Hellcat. Skipping the rebuild otherwise keeps the current channel objects and their
         // visibility.
         if (Channels.Count > 0 && product == ChannelProduct && legacyThermal == _legacyThermal) return;
         ChannelProduct = product;
@@ -259,7 +259,7 @@ public partial class LogsViewModel : ObservableObject
     // -- conversion ------------------------------------------------------------------------------
 
     private LogSample ToLogSample(TelemetrySnapshot s, DateTimeOffset t0) =>
-        ChannelProduct == SelrivanProduct.Mech ? ToMechLogSample(s, t0) : ToHcLogSample(s, t0);
+        ChannelProduct == SelrivanProduct.Mechanical ? ToMechLogSample(s, t0) : ToHcLogSample(s, t0);
 
     /// <summary>
     /// Optional fields missing from the snapshot become 0, except HeatPct, which becomes NaN so
@@ -273,8 +273,8 @@ public partial class LogsViewModel : ObservableObject
             Timestamp = s.Timestamp,
             ElapsedS = (s.Timestamp - t0).TotalSeconds,
             Mode = s.Mode == SelrivanMode.Fault
-                ? TelemetrySnapshot.FaultDisplayName(s.Fault, SelrivanProduct.Mech)
-                : TelemetrySnapshot.ModeDisplayName(s.Mode, s.Rotary, SelrivanProduct.Mech, s.CalState),
+                ? TelemetrySnapshot.FaultDisplayName(s.Fault, SelrivanProduct.Mechanical)
+                : TelemetrySnapshot.ModeDisplayName(s.Mode, s.Rotary, SelrivanProduct.Mechanical, s.CalState),
             AppPct = s.AppPct,
             DesiredOpenPct = s.DesiredOpenPct,
             ActualOpenPct = s.ActualOpenPct,
@@ -286,9 +286,9 @@ public partial class LogsViewModel : ObservableObject
             P = s.P,
             I = s.I,
             D = s.D,
-            // Pedestal/haptic signals keep legacy names for CSV compat.
-            OpenVolts = s.AppPedestalVolts,
-            CloseVolts = s.AppHapticVolts,
+            // Open/close stop volts, as the Hellcat columns carry them.
+            OpenVolts = s.OpenVolts,
+            CloseVolts = s.CloseVolts,
             Fault = s.Fault,
             // Mech extended (v1.13+). Open % logs the raw (the Open % channel shows it mirrored).
             Enc = s.Enc ?? 0,
@@ -445,7 +445,7 @@ public partial class LogsViewModel : ObservableObject
         var dlg = new SaveFileDialog
         {
             Filter = "CSV files (*.csv)|*.csv",
-            FileName = product == SelrivanProduct.Mech
+            FileName = product == SelrivanProduct.Mechanical
                 ? $"mech-log-{DateTime.Now:yyyyMMdd-HHmmss}.csv"
                 : $"selrivan-log-{DateTime.Now:yyyyMMdd-HHmmss}.csv",
         };
@@ -591,7 +591,7 @@ public partial class LogsViewModel : ObservableObject
 
         // Every channel shows its value at the snapped sample, not at the raw cursor time.
         foreach (var c in Channels)
-            c.SetCursorValue(c.Definition.Selector(s), hasSelection: true);
+            c.SetCursorValue(c.Definition.Selector(s), has: true);
     }
 
     public void ClearCursor()
@@ -599,7 +599,7 @@ public partial class LogsViewModel : ObservableObject
         CursorTimeText = "—";
         CursorModeText = "—";
         CursorSwitchText = "—";
-        foreach (var c in Channels) c.SetCursorValue(double.NaN, hasSelection: false);
+        foreach (var c in Channels) c.SetCursorValue(double.NaN, has: false);
     }
 
     /// <summary>

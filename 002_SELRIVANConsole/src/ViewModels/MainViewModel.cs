@@ -301,7 +301,7 @@ public partial class MainViewModel : ObservableObject
                     : Connection.IsNoRotary
                         ? $"{Connection.PortName} · SELRIVAN {Connection.FirmwareVersion} NR"
                         : $"{Connection.PortName} · SELRIVAN {Connection.FirmwareVersion}";
-                if (Connection.Product == SelrivanProduct.MechanicalBypass)
+                if (Connection.Product == SelrivanProduct.Mechanical)
                     StatusPill += " · Mechanical Bypass";
                 break;
             default:

@@ -278,8 +278,8 @@ public partial class OverviewViewModel : ObservableObject
         // _homed comes from the last diagnostics read and stays null until the first one
         // completes.
         ModeText = snap.Mode == SelrivanMode.Fault
-            ? TelemetrySnapshot.FaultDisplayName(snap.Fault, SelrivanProduct.MechController)
-            : TelemetrySnapshot.ModeDisplayName(snap.Mode, snap.Rotary, SelrivanProduct.MechController, snap.CalState, _homed);
+            ? TelemetrySnapshot.FaultDisplayName(snap.Fault, SelrivanProduct.Mechanical)
+            : TelemetrySnapshot.ModeDisplayName(snap.Mode, snap.Rotary, SelrivanProduct.Mechanical, snap.CalState, _homed);
         AppPct = snap.AppPct;
         ActualOpen = snap.ActualOpenPct;
         DesiredOpen = snap.DesiredOpenPct;
@@ -312,13 +312,13 @@ public partial class OverviewViewModel : ObservableObject
         // Home confirmation lands ~2 s after the first movement, which doesn't
         // change live telemetry — read once when a homing pass completes so the
         // "Calibrating" copy flips to "Homed" without waiting for the 3 s poll.
-        if ((snap.Mode == SelrivanMode.Home) != (_lastMode == SelrivanMode.Home))
+        if ((snap.Mode == SelrivanMode.Calibrate) != (_lastMode == SelrivanMode.Calibrate))
             _ = RefreshDiagAsync();
         _lastMode = snap.Mode;
     }
 
     /// <summary>
-    /// _lastMode goes back to Off so a module that starts in Home still counts as a transition on
+    /// _lastMode goes back to Off so a module that starts in Calibrate (homing) still counts as a transition on
     /// its first snapshot.
     /// </summary>
     private void ResetMech()

@@ -240,9 +240,9 @@ public partial class TuningViewModel : ObservableObject
 
         // Mechanical Bypass has its own mode and fault names.
         ModeText = IsMech
-            ? (s.Mode == SelrivanMode.Fault ? TelemetrySnapshot.FaultDisplayName(s.Fault, SelrivanProduct.MechanicalBypass)
+            ? (s.Mode == SelrivanMode.Fault ? TelemetrySnapshot.FaultDisplayName(s.Fault, SelrivanProduct.Mechanical)
                                        : TelemetrySnapshot.ModeDisplayName(s.Mode, s.Rotary,
-                                             SelrivanProduct.MechanicalBypass, s.CalState))
+                                             SelrivanProduct.Mechanical, s.CalState))
             : (s.Mode == SelrivanMode.Fault ? TelemetrySnapshot.FaultDisplayName(s.Fault)
                                        : TelemetrySnapshot.ModeDisplayName(s.Mode, s.Rotary));
         AppPct = s.AppPct;

@@ -56,8 +56,8 @@ public partial class UpdatesViewModel : ObservableObject
        variant reported by the session. */
     private QuanoVex.HcVariant UnitVariant()
     {
-        // An S3 harness is not an HC board — it never "detects" as HC.
-        if (_main.Connection.Product == QuanoVex.SelrivanProduct.S3)
+        // A Mechanical unit is not an HC board — it never "detects" as HC.
+        if (_main.Connection.Product == QuanoVex.SelrivanProduct.Mechanical)
             return QuanoVex.HcVariant.Unknown;
         var v = QuanoVex.VariantDetect.FromBootBanner(_main.Connection.BootBanner);
         if (v == QuanoVex.HcVariant.Unknown)
@@ -77,7 +77,7 @@ public partial class UpdatesViewModel : ObservableObject
         if (IsBusy || (HasPackage && !_autoSelected))
             return;
         var variant = UnitVariant();
-        // An S3 unit, or an HC unit whose variant can't be told, gets no bundled pick.
+        // A Mechanical unit, or an HC unit whose variant can't be told, gets no bundled pick.
         if (variant == QuanoVex.HcVariant.Unknown)
             return;
         try
@@ -86,7 +86,7 @@ public partial class UpdatesViewModel : ObservableObject
             if (!Directory.Exists(dir))
                 return;
             var need = variant == QuanoVex.HcVariant.NoRotary
-                ? QuanoVex.PackageTag.HC_NoRotary : QuanoVex.PackageTag.HC_Rotary;
+                ? QuanoVex.PackageTag.HcNoRotary : QuanoVex.PackageTag.HcRotary;
             string? best = null;
             uint bestVer = 0;
             foreach (var f in Directory.EnumerateFiles(dir, "*.mbk"))
@@ -183,7 +183,7 @@ public partial class UpdatesViewModel : ObservableObject
             return;
         }
 
-        /* Refuse a product-mismatched package before anything happens — HC and S3
+        /* Refuse a product-mismatched package before anything happens — HC and Mechanical
            harnesses are different boards and different images. */
         var productErr = QuanoVex.ProductDetect.CheckPackageForUnit(
             SelectedPackagePath, _main.Connection.Product);
@@ -214,9 +214,9 @@ public partial class UpdatesViewModel : ObservableObject
             return;
         }
         var unit = UnitVariant();
-        // UnitVariant is always Unknown for S3, so the variant check only applies to HC units. The
-        // product check above already covers S3.
-        if (_main.Connection.Product != QuanoVex.SelrivanProduct.S3)
+        // UnitVariant is always Unknown for Mechanical, so the variant check only applies to HC units. The
+        // product check above already covers Mechanical.
+        if (_main.Connection.Product != QuanoVex.SelrivanProduct.Mechanical)
         {
             var mismatch = QuanoVex.VariantDetect.CheckPackageVariant(info, _main.Connection.BootBanner, unit);
             if (mismatch != null)

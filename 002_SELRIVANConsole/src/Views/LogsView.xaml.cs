@@ -9,6 +9,7 @@ using SELRIVANConsole.Logging.Models;
 using SELRIVANConsole.ViewModels;
 using ScottPlot;
 using ScottPlot.Plottables;
+using AxisRules = ScottPlot.AxisRules;
 
 namespace SELRIVANConsole.Views;
 

@@ -46,7 +46,7 @@ public sealed class ChannelDefinition
 
     /// <summary>The channel list for a session's product.</summary>
     public static IReadOnlyList<ChannelDefinition> For(SelrivanProduct product, bool legacyThermal = false) =>
-        product == SelrivanProduct.Mech ? (legacyThermal ? MechLegacyThermal : Mech) : All;
+        product == SelrivanProduct.Mechanical ? (legacyThermal ? MechLegacyThermal : Mech) : All;
 
     private static IReadOnlyList<ChannelDefinition> BuildMech(bool legacyThermal = false)
     {

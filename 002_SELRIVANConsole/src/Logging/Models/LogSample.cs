@@ -6,10 +6,10 @@ namespace SELRIVANConsole.Logging.Models;
 /// <summary>One timestamped telemetry row.</summary>
 public sealed class LogSample
 {
-    // ---- Mech-only columns (NaN when the row is FourStroke) ----
+    // ---- Mech-only columns (NaN when the row is Hellcat) ----
     public double Enc { get; init; } = double.NaN;
     /// <summary>
-    /// NaN rather than 0 so that FourStroke rows leave gaps in Mech plots instead of drawing false
+    /// NaN rather than 0 so that Hellcat rows leave gaps in Mech plots instead of drawing false
     /// zeros.
     /// </summary>
     public double MinPos { get; init; } = double.NaN;

@@ -16,7 +16,7 @@ public sealed class LogSession
 
     /// <summary>Which product's columns this file carries — drives the
     /// column mapping and the channel list.</summary>
-    public SelrivanProduct Product { get; init; } = SelrivanProduct.FourStroke;
+    public SelrivanProduct Product { get; init; } = SelrivanProduct.Hellcat;
 
     // Derived from the samples themselves.
     public DateTimeOffset? StartTime => Samples.Count > 0 ? Samples[0].Timestamp : null;

@@ -12,7 +12,7 @@ public static class LogCsvWriter
 {
     public static void Write(string path, IReadOnlyList<LogSample> samples, SelrivanProduct product)
     {
-        if (product == SelrivanProduct.MechTurboCasing) WriteMech(path, samples);
+        if (product == SelrivanProduct.Mechanical) WriteMech(path, samples);
         else                                       WriteHellcat(path, samples);
     }
 
