@@ -113,12 +113,11 @@ public sealed class SelrivanController : IDisposable
         lock (_gate) reply = Exchange("F?", new[] { "FAULTS:" }, ReplyTimeoutMs);
         if (reply is null) return null;
         var parts = reply["FAULTS:".Length..].Split(':');
-        if (!int.TryParse(parts[0], NumberStyles.Integer, Inv, out var current)) return null;
-        var stored = parts.Length > 1
-            ? parts[1].Split(',', StringSplitOptions.RemoveEmptyEntries)
-                      .Select(s => int.Parse(s, NumberStyles.Integer, Inv)).ToArray()
-            : Array.Empty<int>();
-        return new FaultLog(current, stored);
+        var stored = parts.Length > 1 ? parts[1].Split(',', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
+        if (!int.TryParse(parts[0], NumberStyles.Integer, Inv, out var current)
+            || !stored.All(c => int.TryParse(c, NumberStyles.Integer, Inv, out _)))
+            return null;
+        return new FaultLog(current, stored.Select(c => int.Parse(c, NumberStyles.Integer, Inv)).ToArray());
     }
 
     public bool ClearStoredFaults() => SendSimple("FC", "OK");
