@@ -59,6 +59,11 @@ public class ConnectionTests
         Assert.Equal(ModuleSessionState.Bootloader, conn.State);
         Assert.StartsWith("BL:HC SN:", conn.BootBanner);
         Assert.Contains(log.Lines, l => l.StartsWith("WARN") && l.Contains("update mode"));
+
+        // Said HELLO once, the unit now repeats its banner: a second connect still finds update mode.
+        conn.Disconnect(false);
+        await conn.ConnectAsync(bench.ConsolePort, 115200, false);
+        Assert.Equal(ModuleSessionState.Bootloader, conn.State);
     }
 
     [Fact]

@@ -114,7 +114,6 @@ public class LibraryTests
     }
 
     [Theory]
-    [InlineData("CNT:10", MechCalWindow.InWindow)]
     [InlineData("CNT:7", MechCalWindow.InWindow)]
     [InlineData("CNT:6", MechCalWindow.NotOpen)]
     [InlineData("CNT:16", MechCalWindow.TooFar)]

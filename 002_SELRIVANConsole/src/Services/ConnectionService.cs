@@ -224,7 +224,9 @@ public sealed class ConnectionService : IConnectionService, IDisposable
         // Waits so that telemetry from an already-running application has time to arrive. That
         // traffic is what lets step one skip the bootloader path.
         Thread.Sleep(250);
-        if (ModuleProbe.IsSelrivanTraffic(_programmer.ReadAvailable()))
+        var early = _programmer.ReadAvailable();
+        // A module already repeating its bootloader banner takes the banner path below.
+        if (ModuleProbe.IsSelrivanTraffic(early) && !ModuleProbe.IsBootloaderBanner(early))
         {
             ProbeAppIdentity();
             SetState(ModuleSessionState.Application);
@@ -496,8 +498,8 @@ public static class ModuleProbe
     public static bool IsSelrivanTraffic(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return false;
-        // A bootloader banner counts as module traffic. This lets the first check in ConnectCore
-        // also catch a module sitting in the bootloader.
+        // A bootloader banner counts as module traffic; ConnectCore tells it apart from the
+        // application's traffic before it takes the application path.
         if (IsBootloaderBanner(text)) return true;
         if (text.Contains("SELRIVAN:", StringComparison.OrdinalIgnoreCase)) return true;
         if (text.Contains("SERIAL:SELRIVAN-", StringComparison.OrdinalIgnoreCase)) return true;
