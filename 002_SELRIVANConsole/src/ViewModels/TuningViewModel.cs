@@ -282,7 +282,7 @@ public partial class TuningViewModel : ObservableObject
             {
                 ok &= await _main.TuningService.WriteRaceAsync(c, ToArray(RaceValues));
                 ok &= await _main.TuningService.WriteValetAsync(c, ToArray(ValetValues));
-                ok &= await _main.TuningService.WriteAdaptAsync(c, LearnS, ForgetS, RocDead, RocMax, FreezeAdapt, true);
+                ok &= await _main.TuningService.WriteAdaptAsync(c, LearnS, ForgetS, RocDead, RocMax, FreezeAdapt, OnlyOnAdaptive);
                 // Valet close limit: 100 - the Valet value at 100 % pedal.
                 float valetFloor = ValetValues.Count > 0 ? ValetValues[ValetValues.Count - 1].Value : 60f;
                 float maxClosePct = 100f - valetFloor;
