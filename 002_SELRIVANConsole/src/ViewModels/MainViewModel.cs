@@ -237,7 +237,10 @@ public partial class MainViewModel : ObservableObject
         // The flag is cleared first, so the watchdog can act again even if the telemetry restart
         // fails.
         Connection.UpdateInProgress = false;
-        if (Connection.State == ModuleSessionState.Application && Connection.Programmer is not null)
+        // A reconnect's Application state change may already have started telemetry; a second
+        // start would dispose that controller mid-exchange.
+        if (Connection.State == ModuleSessionState.Application && Connection.Programmer is not null
+            && Telemetry.Controller is null)
         {
             try
             {
