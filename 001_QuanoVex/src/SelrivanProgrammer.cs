@@ -425,8 +425,8 @@ public sealed partial class SelrivanProgrammer : IDisposable
 
         var nonce = HmacSha256.FromHex(nonceHex);
 
-        // The programmer's half of the handshake is HMAC-SHA1(deviceKey, nonce).
-        var respHex = HmacSha256.ToHex(HmacSha1.Compute(deviceKey, nonce));
+        // The programmer's half of the handshake is HMAC-SHA256(deviceKey, nonce).
+        var respHex = HmacSha256.ToHex(HmacSha256.Compute(deviceKey, nonce));
         WriteLine($"AUTH:{respHex}\n");
         // The verdict is read with the same prefixes as the nonce; any AUTH: line other than
         // AUTH:OK is a rejection.

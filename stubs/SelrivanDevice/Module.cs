@@ -144,7 +144,7 @@ public sealed partial class Module : IDisposable
         }
         else if (line.StartsWith("AUTH:"))
         {
-            var expect = _authNonce is null ? null : HmacSha256.ToHex(HmacSha1.Compute(UnitKey, _authNonce));
+            var expect = _authNonce is null ? null : HmacSha256.ToHex(HmacSha256.Compute(UnitKey, _authNonce));
             _authOk = expect is not null && string.Equals(expect, line[5..], StringComparison.OrdinalIgnoreCase);
             if (_authOk) { Send("AUTH:OK"); return; }
             Send(++_authFails >= 3 ? "AUTH:LOCKED" : "AUTH:FAIL");
