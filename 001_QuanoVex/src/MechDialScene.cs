@@ -94,9 +94,9 @@ namespace QuanoVex
                 for (int i = 0; i * spec.MinorStep <= span + eps; i++)
                 {
                     double v = spec.ScaleMin + i * spec.MinorStep;
-                    // skip what the major ticks already draw
+                    // skip what the major ticks already draw (they step from ScaleMin)
                     double off = spec.MajorStep > 0
-                        ? Math.Abs(v / spec.MajorStep - Math.Round(v / spec.MajorStep)) * spec.MajorStep
+                        ? Math.Abs((v - spec.ScaleMin) / spec.MajorStep - Math.Round((v - spec.ScaleMin) / spec.MajorStep)) * spec.MajorStep
                         : 1;
                     if (off < eps) continue;
                     prims.Add(Radial(0.685, 0.63, Ang(v), 0.011, InBand(v) ? TickInBandColor : TickColor, InBand(v) ? 0.9 : 1.0));
