@@ -215,9 +215,8 @@ public readonly record struct TelemetrySnapshot(
     }
 
     /// <summary>
-    /// This parse uses the current culture and default integer style, unlike NI, which uses the
-    /// invariant culture.
+    /// Parses with the invariant culture, like NI, so a negative value reads the same on any host.
     /// </summary>
     internal static int IntOrZero(Dictionary<string, string> m, string k) =>
-        m.TryGetValue(k, out var s) && int.TryParse(s, out var v) ? v : 0;
+        m.TryGetValue(k, out var s) && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
 }
