@@ -571,7 +571,7 @@ public partial class LogsViewModel : ObservableObject
     [RelayCommand] private void ShowDefaults() { foreach (var c in Channels) c.IsVisible = c.Definition.DefaultVisible; VisibilityChanged?.Invoke(); }
     [RelayCommand] private void ShowAll()      { foreach (var c in Channels) c.IsVisible = true; VisibilityChanged?.Invoke(); }
     [RelayCommand] private void ShowNone()     { foreach (var c in Channels) c.IsVisible = false; VisibilityChanged?.Invoke(); }
-    [RelayCommand] private void ShowBypass()   { foreach (var c in Channels) c.IsVisible = c.Definition.DefaultVisible; VisibilityChanged?.Invoke(); }
+    [RelayCommand] private void ShowBypass()   { foreach (var c in Channels) c.IsVisible = c.Group == "Bypass"; VisibilityChanged?.Invoke(); }
 
     // -- scrub cursor (review mode) -------------------------------------------------------------
 
