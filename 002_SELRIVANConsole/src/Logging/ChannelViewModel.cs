@@ -57,6 +57,7 @@ namespace SELRIVANConsole.Logging
             if (samples.Count == 0)
             {
                 Min = Max = Avg = 0;
+                OnPropertyChanged(nameof(StatsText));
                 return;
             }
 
