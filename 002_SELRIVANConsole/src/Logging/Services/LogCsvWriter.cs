@@ -92,8 +92,8 @@ public static class LogCsvWriter
             sb.Append(F(sample.BladeDeg)).Append(',');
             sb.Append(F(sample.AppVolts)).Append(',');
             // The cell is written only when the column exists, so each row matches the header; a
-            // NaN sample leaves the cell empty instead of writing "NaN".
-            if (hasHeatPct) sb.Append(double.IsNaN(sample.HeatPct) ? "" : F(sample.HeatPct)).Append(',');
+            // NaN sample writes "NaN", so it loads back as NaN and not as 0.
+            if (hasHeatPct) sb.Append(F(sample.HeatPct)).Append(',');
             sb.Append(CsvEscape(sample.CalState)).Append(',');
             sb.Append(F(sample.CalOpenDeg)).Append(',');
             sb.Append(F(sample.CalT)).Append(',');
