@@ -135,6 +135,8 @@ public partial class CalibrationViewModel : ObservableObject
     private async Task LoadAsync()
     {
         MechCalibrationFlow f = Flow();
+        // Kept locally: a disconnect during the awaits below clears _flowFor.
+        SelrivanController controller = _flowFor;
         // This skips the load while a command is running, because IsBusy guards both paths. The
         // page then only refreshes on the next poll.
         if (f == null || IsBusy) return;
@@ -142,7 +144,7 @@ public partial class CalibrationViewModel : ObservableObject
         try
         {
             // authorise, then read the unit's settings and diagnostics
-            await _main.TuningService.EnsureAuthAsync(_flowFor);
+            await _main.TuningService.EnsureAuthAsync(controller);
             // The settings read can fail. In that case the timeout and finish-mode texts keep
             // their previous values, but the diagnostics are still read.
             bool read = await Task.Run(f.LoadSettings);
@@ -153,7 +155,7 @@ public partial class CalibrationViewModel : ObservableObject
                     ? "Console confirm (Done button). The unit's auto-finish (CALAUTO=1) stays for rotary sessions."
                     : "Console confirm (Done button). CALAUTO=0 on the unit.";
             }
-            MechDiagnostics diag = await Task.Run(_flowFor.ReadDiagnostics);
+            MechDiagnostics diag = await Task.Run(controller.ReadDiagnostics);
             if (diag != null)
             {
                 HomedOk = diag.Homed;
