@@ -144,7 +144,7 @@ public partial class LogsView : UserControl
             {
                 // Empty strip chart — show a 30 s placeholder so the scope
                 // looks intentional before the first sample lands.
-                ApplyStripX(plt, 0, 30);
+                ApplyStripX(plt, 30, 30);
             }
 
             PlotControl.Refresh();
