@@ -309,10 +309,17 @@ public partial class DraggableCurveChart : UserControl
     }
 
     /// <summary>
-    /// A null property name signals that all properties changed, so it also redraws.
+    /// A null property name signals that all properties changed, so it also redraws. A cell that
+    /// no bound collection holds any more (a reset gives no old items) is dropped instead.
     /// </summary>
     private void Cell_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        if (sender is FloatCell cell && _map?.Contains(cell) != true && _values?.Contains(cell) != true
+            && _overlayValues?.Contains(cell) != true)
+        {
+            cell.PropertyChanged -= Cell_PropertyChanged;
+            return;
+        }
         if (e.PropertyName == nameof(FloatCell.Value) || e.PropertyName == null)
             Redraw();
     }
