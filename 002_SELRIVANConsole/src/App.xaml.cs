@@ -20,6 +20,14 @@ public partial class App : Application
                 // ignore
             }
 
+            // The failure is still told: a line in the console's log and the full exception in
+            // the support log.
+            if (Current.MainWindow?.DataContext is ViewModels.MainViewModel vm)
+            {
+                vm.Log.Error("Something went wrong: " + args.Exception.Message);
+                vm.Log.Detail("Unhandled exception: " + args.Exception);
+            }
+
             // Marking the exception handled keeps the dispatcher running instead of letting WPF
             // shut the application down.
             args.Handled = true;
