@@ -406,10 +406,10 @@ public sealed class ConnectionService : IConnectionService, IDisposable
             _programmer.AuthenticateAndRunApplication(ProductKeys.BootloaderSeedFor(_programmer.LastBanner, Product), 1500));
         if (ok)
         {
-            Thread.Sleep(200);
+            await Task.Delay(200);
             // The probe result is not checked. State becomes Application whenever AUTH+RUN reports
-            // success.
-            ProbeAppIdentity();
+            // success. It blocks on serial I/O, so it runs off the caller's thread.
+            await Task.Run(() => ProbeAppIdentity());
             StayConnected = true;
             PreferredPort ??= PortName;
             ApplicationSinceUtc = DateTimeOffset.UtcNow;
