@@ -38,16 +38,16 @@ public static class FirmwareCrypto
 
         // (128 + 19) / 20 = 7 counters, which covers 140 bytes; the last one uses only 8 of its 20
         // bytes.
-        for (int counter = 0; counter < (PageSize + 19) / 20; counter++)
+        for (int counter = 0; counter < (PageSize + HmacSha1.FullDigestSize - 1) / HmacSha1.FullDigestSize; counter++)
         {
             // The counter is one byte and the loop writes it before each HMAC, so each 20-byte
             // slice of the page gets a distinct mask.
             block[20] = (byte)counter;
             byte[] mask = HmacSha1.Compute(key, block);
-            int offset = counter * 20;
+            int offset = counter * HmacSha1.FullDigestSize;
             // Clamps the final slice so a page shorter than 140 bytes is not overrun; for 128
             // bytes the seventh slice XORs 8 bytes.
-            int count = Math.Min(20, page.Length - offset);
+            int count = Math.Min(HmacSha1.FullDigestSize, page.Length - offset);
             for (int i = 0; i < count; i++)
             {
                 // XOR is its own inverse, so the same call with the same key, nonce and address

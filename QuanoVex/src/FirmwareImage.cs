@@ -98,7 +98,7 @@ public sealed class FirmwareImage
     /// <summary>
     /// Last page stored at markerAddr (the application validity marker), or null.
     /// </summary>
-    public byte[] MarkerPage(int markerAddr = 0x6F80)
+    public byte[] MarkerPage(int markerAddr = MemoryMap.MarkerAddr)
     {
         // For a tuple default, Data is null, which gives the null result when no page matches; the
         // last match wins if duplicates exist.
@@ -118,8 +118,8 @@ public sealed class FirmwareImage
     public static FirmwareImage CreateEncrypted(IReadOnlyList<(int Address, byte[] Data)> plaintextPages,
                                                 ReadOnlySpan<byte> fwKey,
                                                 uint firmwareVersion,
-                                                int appStart = 0x0000,
-                                                int markerAddr = 0x6F80,
+                                                int appStart = MemoryMap.AppStart,
+                                                int markerAddr = MemoryMap.MarkerAddr,
                                                 string? productId = null)
     {
         // A fresh nonce per package means the same firmware and key never produce the same masks
@@ -131,9 +131,9 @@ public sealed class FirmwareImage
             FileNonce = nonce,
             Tag = productId switch
             {
-                "HCRT" => PackageTag.HcRotary,
-                "HCNR" => PackageTag.HcNoRotary,
-                "MECH" => PackageTag.Mech,
+                VariantDetect.MarkerRotary => PackageTag.HcRotary,
+                VariantDetect.MarkerNoRotary => PackageTag.HcNoRotary,
+                VariantDetect.MarkerMech => PackageTag.Mech,
                 _ => PackageTag.Untagged,
             }
         };

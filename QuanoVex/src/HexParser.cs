@@ -55,7 +55,7 @@ public static class HexParser
     /// Data records -> page-aligned pages starting at the first record's
     /// page (gaps filled 0xFF); only pages below 0x6F80 are kept.
     /// </summary>
-    public static List<(int Address, byte[] Data)> ToPages(List<HexRecord> records, int pageSize = 0x80)
+    public static List<(int Address, byte[] Data)> ToPages(List<HexRecord> records, int pageSize = MemoryMap.PageSize)
     {
         var dataRecords = records.Where(r => r.RecordType == 0x00).ToList();
         if (dataRecords.Count == 0)
@@ -83,7 +83,7 @@ public static class HexParser
             Array.Copy(image, address - min, page, 0, count);
             // The whole image is paged first, then pages at or above 0x6F80 are discarded, which
             // leaves room for the marker page.
-            if (address < 0x6F80)
+            if (address < MemoryMap.MarkerAddr)
             {
                 pages.Add((address, page));
             }
@@ -97,7 +97,7 @@ public static class HexParser
     // data, LF
     public static string BuildWriteLine(int address, byte[] page128)
     {
-        if (page128.Length != 0x80)
+        if (page128.Length != MemoryMap.PageSize)
         {
             throw new ArgumentException("Page data must be exactly 128 bytes");
         }

@@ -29,7 +29,7 @@ public static class HmacSha1
         byte[] full = Compute(key, data);
         // At 20 the digest is returned as is, without copying; a value above 20 makes Array.Copy
         // throw.
-        if (outBytes == 20)
+        if (outBytes == FullDigestSize)
         {
             return full;
         }

@@ -13,9 +13,9 @@ namespace QuanoVex
         private readonly SelrivanController _c;
         private float? _restoreCalAuto;
 
-        public float CalTimeoutS { get; private set; } = 180f;
-        public float CalMinDeg { get; private set; } = 1.1f;
-        public float CalMaxDeg { get; private set; } = 2.5f;
+        public float CalTimeoutS { get; private set; } = MechConstants.CalTimeoutDefaultS;
+        public float CalMinDeg { get; private set; } = MechConstants.CalMinDegDefault;
+        public float CalMaxDeg { get; private set; } = MechConstants.CalMaxDegDefault;
         public bool UnitAutoFinish { get; private set; } = true;
 
         public MechCalCooldown Cooldown { get; } = new MechCalCooldown();
@@ -62,7 +62,7 @@ namespace QuanoVex
         {
             // Limited to 30..180 s before writing; e.g. 10 is sent as 30 and 600 as 180, and the
             // property keeps the clamped value only after the unit accepts it.
-            seconds = Math.Clamp(seconds, 30, 180);
+            seconds = Math.Clamp(seconds, MechConstants.CalTimeoutMinS, MechConstants.CalTimeoutMaxS);
             bool ok = _c.WriteCalKey("CALTO", seconds);
             if (ok)
                 CalTimeoutS = seconds;

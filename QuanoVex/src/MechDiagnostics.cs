@@ -208,7 +208,7 @@ public sealed class MechLiveState
     public TelemetrySnapshot? Last { get; private set; }
 
     /// <summary>Counts per output rev for the °-conversions (13 PPR × 4 × 42).</summary>
-    public int CountsPerRev { get; set; } = 2184;
+    public int CountsPerRev { get; set; } = MechConstants.DefaultCountsPerRev;
 
     /// <summary>
     /// Returns to the default 2184 counts per rev, matching the read-only CPR setting default.
@@ -218,12 +218,12 @@ public sealed class MechLiveState
         Last = null;
         // Must match the default of BladeDeg's cpr parameter and the CPR setting so conversions
         // agree after a reset.
-        CountsPerRev = 2184;
+        CountsPerRev = MechConstants.DefaultCountsPerRev;
     }
 
     /// <summary>Blade opening from the raw counts and the homed range: 0 = closed
     /// stop, travel = open. Null before the first mechanism-era scope decode.</summary>
-    public static float? BladeDeg(TelemetrySnapshot s, int cpr = 2184)
+    public static float? BladeDeg(TelemetrySnapshot s, int cpr = MechConstants.DefaultCountsPerRev)
     {
         if (!s.HasMechFields) return null;
         // The null-forgiving reads rely on HasMechFields guaranteeing Enc and MinPos are set.

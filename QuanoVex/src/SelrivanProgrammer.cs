@@ -40,7 +40,7 @@ public sealed partial class SelrivanProgrammer : IDisposable
     /// <summary>The last bootloader banner received from the device.</summary>
     public string LastBanner { get; private set; } = "";
 
-    public SelrivanProgrammer(string portName, int baud = 115200)
+    public SelrivanProgrammer(string portName, int baud = MemoryMap.Baud)
     {
         _portName = portName;
         _baud = baud;
@@ -544,7 +544,7 @@ public sealed partial class SelrivanProgrammer : IDisposable
 
         // A variant-locked bootloader needs the package's marker page in the ERASE
         // command: refuse a package without one before anything is erased.
-        byte[]? marker = image.MarkerPage(0x6F80);
+        byte[]? marker = image.MarkerPage(MemoryMap.MarkerAddr);
         if (locked && marker is null)
         {
             LastError = "This package has no marker page and cannot be installed on this " +

@@ -45,7 +45,7 @@ public sealed class ConnectionService : IConnectionService, IDisposable
     /// <summary>True while flashing; survives Busy transitions from reconnect.</summary>
     public bool UpdateInProgress { get; set; }
 
-    private int _baud = 115200;
+    private int _baud = MemoryMap.Baud;
     public string? PreferredPort { get; private set; }
     public bool StayConnected { get; private set; }
     public DateTimeOffset? ApplicationSinceUtc { get; private set; }
@@ -110,7 +110,7 @@ public sealed class ConnectionService : IConnectionService, IDisposable
     /// Connect USB serial and identify the module.
     /// Order: app telemetry already running -> bootloader + AUTH+RUN -> failure.
     /// </summary>
-    public async Task ConnectAsync(string portName, int baud = 115200, bool quiet = false)
+    public async Task ConnectAsync(string portName, int baud = MemoryMap.Baud, bool quiet = false)
     {
         // A user (non-quiet) connect overrides a stale update flag. A quiet auto-reconnect leaves
         // the flag set and throws on the next line.

@@ -33,7 +33,7 @@ public interface IConnectionService : IDisposable
     /// <summary>
     /// The baud rate defaults to 115200 when none is given.
     /// </summary>
-    Task ConnectAsync(string portName, int baud = 115200, bool quiet = false);
+    Task ConnectAsync(string portName, int baud = MemoryMap.Baud, bool quiet = false);
     /// <summary>
     /// The port is cleared from PreferredPort by default; pass false to keep it.
     /// </summary>

@@ -48,11 +48,12 @@ public partial class CalibrationViewModel : ObservableObject
     [ObservableProperty] private string _homedText = "—";
     [ObservableProperty] private bool _homedOk;
 
-    [ObservableProperty] private int _timeoutSetting = 180;
-    [ObservableProperty] private string _windowRangeText = WindowRange(1.1f, 2.5f);
+    [ObservableProperty] private int _timeoutSetting = MechConstants.CalTimeoutDefaultS;
+    [ObservableProperty] private string _windowRangeText = WindowRange(MechConstants.CalMinDegDefault, MechConstants.CalMaxDegDefault);
     [ObservableProperty] private double _dialValue;
     [ObservableProperty] private MechDialSpec _dialSpec =
-        MechDial.CalSpec(null, 1.1f, 2.5f, 2184);
+        MechDial.CalSpec(null, MechConstants.CalMinDegDefault, MechConstants.CalMaxDegDefault,
+            MechConstants.DefaultCountsPerRev);
 
     [ObservableProperty] private bool _canStart, _canDone, _canAbort, _canFinish, _canClose, _canSave;
     [ObservableProperty] private bool _inSession;
@@ -97,7 +98,7 @@ public partial class CalibrationViewModel : ObservableObject
             StateText = "—";
             InSession = false;
             Message = "";
-            UpdateDial(null, 1.1f, 2.5f);
+            UpdateDial(null, MechConstants.CalMinDegDefault, MechConstants.CalMaxDegDefault);
             Instruction = _main.IsMech
                 ? "Reconnecting… (a console session ends by itself 10 s after the PC goes quiet)"
                 : "Connect a Mechanical Bypass unit.";
@@ -176,7 +177,7 @@ public partial class CalibrationViewModel : ObservableObject
         // with no application dispatcher they are handled on the calling thread.
         if (d != null && !d.CheckAccess()) { d.BeginInvoke(() => OnSnapshot(s)); return; }
         if (!IsActive) return;
-        PedalOk = s.AppPct < 5f;
+        PedalOk = s.AppPct < MechConstants.CalPedalEnterPct;
         PedalText = $"{s.AppPct:0.0} %";
         FaultOk = s.Fault == 0;
         FaultText = FaultOk
@@ -273,7 +274,7 @@ public partial class CalibrationViewModel : ObservableObject
         {
             TimerText = "Cooldown " + MmSs(cooldownSec);
             // The bar is scaled to a 20 s fixed cooldown. For example, 10 s left gives 50 %.
-            TimerPct = Math.Clamp(100.0 * cooldownSec / 20, 0, 100);
+            TimerPct = Math.Clamp(100.0 * cooldownSec / MechConstants.CalCooldownS, 0, 100);
         }
         else
         {
@@ -420,7 +421,7 @@ public partial class CalibrationViewModel : ObservableObject
     {
         // The range is 30–180 s. For example, 20 becomes 30 and 300 becomes 180. A failed write is
         // reported as "TIMEOUT".
-        int t = Math.Clamp(TimeoutSetting, 30, 180);
+        int t = Math.Clamp(TimeoutSetting, MechConstants.CalTimeoutMinS, MechConstants.CalTimeoutMaxS);
         TimeoutSetting = t;     // show the clamped value
         await RunAsync(f => f.SetTimeout(t) ? null : "TIMEOUT", $"Session limit {MmSs(t)} (Save to keep)");
     }

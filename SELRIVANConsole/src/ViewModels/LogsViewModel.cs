@@ -184,8 +184,8 @@ public partial class LogsViewModel : ObservableObject
         _geometryRead = _geometryBusy = false;
         _geometryTries = 0;
         _geometryNextTry = DateTimeOffset.MinValue;
-        _travelDeg = 82.4f;
-        _closeMarginCounts = 10;
+        _travelDeg = MechConstants.BladeTravelDegDefault;
+        _closeMarginCounts = MechConstants.CloseMarginCountsDefault;
         DialSpec = MechDial.LiveIdleSpec(_travelDeg);
         DialValue = 0;
         DialBladeText = DialOpenText = DialEncText = DialRotaryText = DialModeText = DialFaultText = "—";
@@ -535,8 +535,8 @@ public partial class LogsViewModel : ObservableObject
     private bool _geometryRead, _geometryBusy;
     private int _geometryTries;
     private DateTimeOffset _geometryNextTry = DateTimeOffset.MinValue;
-    private double _travelDeg = 82.4f;     // dial facts are immutable per calibration
-    private int _closeMarginCounts = 10;   // CLOSEMARGIN (default 10 counts above close stop B)
+    private double _travelDeg = MechConstants.BladeTravelDegDefault;     // dial facts are immutable per calibration
+    private int _closeMarginCounts = MechConstants.CloseMarginCountsDefault;   // CLOSEMARGIN (default 10 counts above close stop B)
 
     private bool _legacyThermal; // Mech channel set includes the heat/derate outputs
 
@@ -644,7 +644,7 @@ public partial class LogsViewModel : ObservableObject
     [ObservableProperty] private string _cursorModeText = "—";
     [ObservableProperty] private string _cursorSwitchText = "—";
     [ObservableProperty] private string _searchFilter = "";
-    [ObservableProperty] private MechDialSpec _dialSpec = MechDial.LiveIdleSpec(82.4f);
+    [ObservableProperty] private MechDialSpec _dialSpec = MechDial.LiveIdleSpec(MechConstants.BladeTravelDegDefault);
     [ObservableProperty] private string _dialBladeText = "—";       // main: real blade angle
     [ObservableProperty] private string _dialBladeSub = "";         // main sublabel
     [ObservableProperty] private string _dialOpenText = "—";

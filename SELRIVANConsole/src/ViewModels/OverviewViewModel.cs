@@ -458,7 +458,7 @@ public partial class OverviewViewModel : ObservableObject
         if (string.IsNullOrEmpty(SelectedPort)) return;
         try
         {
-            await _main.Connection.ConnectAsync(SelectedPort, 115200, false);
+            await _main.Connection.ConnectAsync(SelectedPort, MemoryMap.Baud, false);
             // LastPort is saved only when ConnectAsync returns without throwing.
             _main.Settings.LastPort = SelectedPort;
             _main.Settings.Save();

@@ -621,7 +621,7 @@ public partial class TuningViewModel : ObservableObject
         var vals = new System.Collections.Generic.Dictionary<string, float>();
         // Read-only rows are left out of the file.
         foreach (var row in MechSettingRows) { if (!row.Def.ReadOnly) vals[row.Def.Key] = row.Value; }
-        new TuningProfile { Product = "MECH", StreetOpenPct = ToArray(StreetValues), RaceOpenPct = ToArray(RaceValues), ValetOpenPct = ToArray(ValetValues),
+        new TuningProfile { Product = TuningProfile.ProductMech, StreetOpenPct = ToArray(StreetValues), RaceOpenPct = ToArray(RaceValues), ValetOpenPct = ToArray(ValetValues),
             LeastOpenPct = ToArray(LeastValues),
             Kp = Kp, Ki = Ki, Kd = Kd, DutyCapPct = DutyCap, AdaptLearnS = LearnS, AdaptForgetS = ForgetS,
             AdaptRocDead = RocDead, AdaptRocMax = RocDead, AdaptFreeze = FreezeAdapt, AdaptOnlyOnAdaptive = true,

@@ -275,7 +275,7 @@ public partial class UpdatesViewModel : ObservableObject
                     await Task.Delay(600);
                     if (!string.IsNullOrEmpty(port))
                     {
-                        await _main.Connection.ConnectAsync(port, 115200, true);
+                        await _main.Connection.ConnectAsync(port, QuanoVex.MemoryMap.Baud, true);
                         // Telemetry resumes only if the unit came back in application mode; in
                         // bootloader mode it stays stopped.
                         if (_main.Connection.State == ModuleSessionState.Application)
