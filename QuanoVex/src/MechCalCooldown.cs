@@ -75,7 +75,7 @@ public sealed class MechCalCooldown
             return 0;
         }
         // Estimate from the used time recorded at release and the time elapsed since.
-        var estimated = (double)_usedAtEnd - 0.5 * (now - end).TotalSeconds - (_caltoAtEnd / 2.0);
+        var estimated = _usedAtEnd - 0.5 * (now - end).TotalSeconds - (_caltoAtEnd / 2.0);
         return estimated > 0 ? (int)Math.Ceiling(estimated * 2.0) : 0;
     }
 

@@ -447,8 +447,7 @@ public sealed partial class SelrivanProgrammer : IDisposable
 
     private bool ExpectOk(int timeoutMs = 400)
     {
-        string line;
-        return ExpectOk(timeoutMs, out line);
+        return ExpectOk(timeoutMs, out _);
     }
 
     private bool ExpectOk(int timeoutMs, out string line)
@@ -479,8 +478,7 @@ public sealed partial class SelrivanProgrammer : IDisposable
         var auth = Authenticate(deviceKey);
         // NoResponse is not a refusal: the module is still told to RUN, so a silent bootloader
         // does not keep the unit stuck in update mode.
-        bool refused = auth is AuthResult.Fail or AuthResult.Locked or AuthResult.NoLocalKey;
-        if (refused) return false;
+        if (auth is AuthResult.Fail or AuthResult.Locked or AuthResult.NoLocalKey) return false;
         return RunApplication(timeoutMs);
     }
 
@@ -513,9 +511,9 @@ public sealed partial class SelrivanProgrammer : IDisposable
         var unitProduct = BootloaderProduct;
         // The package is checked twice, by file path and then by the described identity; the first
         // mismatch message found is used.
-        var pre = VariantDetect.Describe(mbkPath, image);
+        var pkg = VariantDetect.Describe(mbkPath, image);
         var productMismatch = ProductDetect.CheckPackageForUnit(mbkPath, unitProduct)
-                              ?? ProductDetect.CheckPackageForUnit(pre, unitProduct);
+                              ?? ProductDetect.CheckPackageForUnit(pkg, unitProduct);
         if (productMismatch is not null)
         {
             LastError = productMismatch;
@@ -528,7 +526,6 @@ public sealed partial class SelrivanProgrammer : IDisposable
         // them.
         if (unitProduct != SelrivanProduct.Mechanical)
         {
-            var pkg = pre;
             string? refusal = VariantDetect.CheckPackageVariant(pkg, LastBanner,
                 KnownAppVariant);
             Log?.Invoke($"Package {System.IO.Path.GetFileName(mbkPath)}: {pkg.Variant} " +

@@ -66,8 +66,7 @@ public static class NumericTextBoxBehavior
         // Moving focus afterwards raises LostKeyboardFocus, which commits the same text a second
         // time.
         CommitOrRestore(tb);
-        var request = new TraversalRequest(FocusNavigationDirection.Next);
-        tb.MoveFocus(request);
+        tb.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
         // Marked handled so the TextBox does no further Enter processing.
         e.Handled = true;
     }

@@ -51,7 +51,7 @@ public sealed class AppLog : IAppLog, IDisposable
 		string uiLine = $"{DateTime.Now:HH:mm}  {userMessage.Trim()}";
 		// With no WPF application, the line is appended directly. Calls from other threads are
 		// posted, so the UI line can appear after the file line.
-		var d = ((DispatcherObject?)Application.Current)?.Dispatcher;
+		var d = Application.Current?.Dispatcher;
 		if (d != null && !d.CheckAccess())
 			d.BeginInvoke(() => AppendUi(uiLine));
 		else

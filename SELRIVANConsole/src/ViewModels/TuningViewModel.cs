@@ -578,8 +578,7 @@ public partial class TuningViewModel : ObservableObject
             foreach (var row in MechSettingRows) {
                 if (row.Def.ReadOnly) { continue; }
                 if (row.Def.Key == "ENCINV" && row.Loaded is float lv && Math.Abs(lv - row.Value) < 0.5f) { continue; }   // picker reopen is NOT intent
-                string key = row.Def.Key; float val = row.Value;
-                Check(await _main.TuningService.WriteCalKeyAsync(c, key, val), key);
+                Check(await _main.TuningService.WriteCalKeyAsync(c, row.Def.Key, row.Value), row.Def.Key);
             }
             float dirVal = InvertDir ? 1f : 0f;
             // DIRINV is skipped when it matches the value last read or burned. With no baseline
