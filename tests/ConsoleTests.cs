@@ -140,13 +140,13 @@ public class UpdateServiceTests
         var updates = new UpdateService(log);
         var dir = TestFiles.TempDir();
         var mech = TestFiles.BuildPackage(dir, "WELRETEC_SELRIVAN_MECH_1.1.0.mbk", "MECH", 0x010100);
-        Assert.False(await updates.FlashLocalFpkAsync(conn.Programmer!, mech, new ProgressList()));
+        Assert.False(await updates.FlashLocalMbkAsync(conn.Programmer!, mech, new ProgressList()));
         Assert.NotNull(conn.Programmer!.LastError);
         Assert.False(updates.History[0].Success);
 
         var pkg = TestFiles.BuildPackage(dir, "WELRETEC_SELRIVAN_NR_1.9.0.mbk", "HCNR", 0x010900);
         var progress = new ProgressList();
-        Assert.True(await updates.FlashLocalFpkAsync(conn.Programmer!, pkg, progress));
+        Assert.True(await updates.FlashLocalMbkAsync(conn.Programmer!, pkg, progress));
         Assert.Equal(100, progress.Values[^1]);
         Assert.Equal(("WELRETEC_SELRIVAN_NR_1.9.0.mbk", true), (updates.History[0].VersionOrFile, updates.History[0].Success));
         Assert.Contains("OK Firmware installed", log.Lines);

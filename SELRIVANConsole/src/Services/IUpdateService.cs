@@ -8,6 +8,6 @@ public interface IUpdateService
     /// <summary>
     /// Progress is reported as an int through the given IProgress, and the bool gives the result.
     /// </summary>
-    Task<bool> FlashLocalFpkAsync(SelrivanProgrammer programmer, string fpkPath, IProgress<int> progress);
+    Task<bool> FlashLocalMbkAsync(SelrivanProgrammer programmer, string mbkPath, IProgress<int> progress);
     IReadOnlyList<FlashHistoryEntry> History { get; }
 }

@@ -16,14 +16,14 @@ public sealed class UpdateService : IUpdateService
 
     public UpdateService(IAppLog log) => _log = log;
 
-    public Task<bool> FlashLocalFpkAsync(SelrivanProgrammer programmer, string fpkPath, IProgress<int>? progress) =>
+    public Task<bool> FlashLocalMbkAsync(SelrivanProgrammer programmer, string mbkPath, IProgress<int>? progress) =>
         Task.Run(() =>
         {
             // A missing file returns before any history entry is added.
-            if (!File.Exists(fpkPath))
+            if (!File.Exists(mbkPath))
             {
                 _log.Error("Firmware file not found.");
-                _log.Detail("Missing package: " + fpkPath);
+                _log.Detail("Missing package: " + mbkPath);
                 return false;
             }
 
@@ -33,7 +33,7 @@ public sealed class UpdateService : IUpdateService
             try
             {
                 ok = programmer.FlashFirmware(
-                    fpkPath,
+                    mbkPath,
                     progress,
                     banner => ProductKeys.BootloaderSeedFor(banner));
             }
@@ -42,7 +42,7 @@ public sealed class UpdateService : IUpdateService
                 programmer.Log -= FlashLog;
             }
 
-            var name = Path.GetFileName(fpkPath);
+            var name = Path.GetFileName(mbkPath);
             if (!ok)
             {
                 var error = programmer.LastError;

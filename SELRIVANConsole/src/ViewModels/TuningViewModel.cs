@@ -519,13 +519,13 @@ public partial class TuningViewModel : ObservableObject
         finally {
             IsBusy = false; }
     }
-    public static string FormatMechLimits(float[]? l)  {
+    public static string FormatMechLimits(float[]? limits)  {
         // Fewer than 8 values shows a dash. Otherwise the text reads like "1: 60   2: 65 … Valet:
         // 40".
-        if (l == null || l.Length < 8) { return "—"; }
+        if (limits == null || limits.Length < 8) { return "—"; }
         var parts = new System.Collections.Generic.List<string>();
-        for (int l2 = 0; l2 < 7; l2++) { parts.Add($"{l2 + 1}: {l[l2]:0}"); }
-        parts.Add($"Valet: {l[7]:0}"); return string.Join("   ", parts);
+        for (int band = 0; band < 7; band++) { parts.Add($"{band + 1}: {limits[band]:0}"); }
+        parts.Add($"Valet: {limits[7]:0}"); return string.Join("   ", parts);
     }
     private void ApplyMechCal(System.Collections.Generic.Dictionary<string, float> cal)  {
         _applying = true;

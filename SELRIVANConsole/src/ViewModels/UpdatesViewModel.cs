@@ -251,7 +251,7 @@ public partial class UpdatesViewModel : ObservableObject
                 // "Complete" is set only on success.
                 ProgressText = p >= 100 ? "Finishing…" : $"Programming… {p}%";
             });
-            bool ok = await _main.Updates.FlashLocalFpkAsync(_main.Connection.Programmer,
+            bool ok = await _main.Updates.FlashLocalMbkAsync(_main.Connection.Programmer,
                                                              SelectedPackagePath, progress);
             // History is copied after every attempt, whether it succeeded or failed.
             History.Clear();

@@ -135,7 +135,7 @@ namespace SELRIVANConsole.Logging.Services
         /// <summary>Splits one CSV line honoring double-quoted cells (with "" escapes).</summary>
         private static string[] SplitCsvLine(string line)
         {
-            List<string>? tmp = null;
+            List<string>? cells = null;
             StringBuilder cell = new StringBuilder(line.Length);
             bool inQuote = false;
             for (int i = 0; i < line.Length; i++)
@@ -161,15 +161,15 @@ namespace SELRIVANConsole.Logging.Services
                 }
                 else if (c == ',')
                 {
-                    (tmp ??= new List<string>()).Add(cell.ToString());
+                    (cells ??= new List<string>()).Add(cell.ToString());
                     cell.Clear();
                 }
                 else cell.Append(c);
             }
-            (tmp ??= new List<string>()).Add(cell.ToString());
+            (cells ??= new List<string>()).Add(cell.ToString());
             // An empty line yields one empty cell, and a trailing comma yields a trailing empty
             // cell.
-            return tmp.ToArray();
+            return cells.ToArray();
         }
     }
 }
