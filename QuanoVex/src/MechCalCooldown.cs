@@ -1,31 +1,31 @@
 namespace QuanoVex;
 
 /// <summary>
-/// Models the firmware's two-phase MECH cooldown from <c>STATUS:</c> polls and <c>ERR:COOLDOWN</c> refusals:
-/// the release-to-tagging rule, refusal/report seeding and the remaining-seconds arithmetic.
+/// Models the firmware's two-phase MECH cooldown from <c>CAL?</c> polls and <c>ERR:COOLDOWN</c> refusals:
+/// the release rule, refusal/report seeding and the remaining-seconds arithmetic.
 /// </summary>
 public sealed class MechCalCooldown
 {
     private DateTimeOffset? _endAt;
     private float _usedAtEnd;
     private int _caltoAtEnd;
-    /// <summary>True once the firmware has PROVEN it reports the cooldown ('cool=' key or an ERR:COOLDOWN refusal).</summary>
+    /// <summary>True once the firmware has PROVEN it reports the cooldown ('CD' key or an ERR:COOLDOWN refusal).</summary>
     private bool _reported;
     private DateTimeOffset? _readyAt;
 
-    /// <summary>True once the firmware has PROVEN it reports the cooldown (cool= key or a refusal). NOT "the STATUS poll
+    /// <summary>True once the firmware has PROVEN it reports the cooldown (CD key or a refusal). NOT "the CAL? poll
     /// succeeded".</summary>
     public bool FixedCooldown => _reported;
 
     /// <summary>Last live SecondsLeft seen while the motor ran — the source of 'used', since SecondsLeft stops
-    /// updating once the firmware hands over to tagging.</summary>
+    /// updating once the firmware releases the motor.</summary>
     private int _lastLeft = -1;
 
     public void Observe(MechCalStatus s, int calto, DateTimeOffset now)
     {
         if (s.CooldownS is { } cooldown)
         {
-            _reported = true;                            // new firmware always reports cool=, motor or idle
+            _reported = true;                            // new firmware always reports CD, motor or idle
             _endAt = null;
             _lastLeft = -1;
             _readyAt = cooldown > 0 ? now.AddSeconds(cooldown) : null;
@@ -46,9 +46,9 @@ public sealed class MechCalCooldown
     }
 
     /// <summary>
-    /// A spin-up the server refused up front because its cooldown has not run out.
-    /// Seeds the floor from the refusal's own remaining seconds so the timer matches the server the
-    /// instant the click is attempted, rather than waiting for the next STATUS poll.
+    /// A start the unit refused up front because its cooldown has not run out.
+    /// Seeds the floor from the refusal's own remaining seconds so the timer matches the unit the
+    /// instant the click is attempted, rather than waiting for the next CAL? poll.
     /// </summary>
     public void ObserveRefusal(int seconds, DateTimeOffset now)
     {
@@ -61,7 +61,7 @@ public sealed class MechCalCooldown
     {
         if (_reported)
         {
-            // cool= IS the floor — the same figure the firmware's ERR:COOLDOWN uses — so the timer and
+            // CD IS the floor — the same figure the firmware's ERR:COOLDOWN uses — so the timer and
             // Ready agree with it.
             if (_readyAt is { } ready && ready > now)
             {

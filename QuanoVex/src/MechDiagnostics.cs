@@ -5,8 +5,8 @@ using System.Globalization;
 namespace QuanoVex;
 
 /// <summary>
-/// Parsed ESP32-S3 mechanism health (firmware preview, "EDIAG\r\n" reply):
-///     KEY:value lines ending with the marker line "EEND".
+/// Parsed mechanism health (the E? reply, "EDIAG" then
+///     KEY:value lines ending with the marker line "EEND").
 /// </summary>
 public sealed record MechDiagnostics(
     int MinPos,
@@ -136,11 +136,11 @@ public static class MechSettings
 }
 
 /// <summary>Shared formatting for the set-screw calibration status line so the
-/// Console panel, menu bar and SwiftUI all read the same (counts↔° per the ADR).</summary>
+/// Overview and the calibration page read the same (degrees first, counts derived).</summary>
 public static class MechCalText
 {
     /// <summary>Format a remaining-seconds value as m:ss (15:00, 3:00, 0:20).
-    /// Clamped at 0 — the GPIO2 firmware can report a negative leftover on the
+    /// Clamped at 0 — the firmware can report a negative leftover on the
     /// tick its session timer runs out.</summary>
     public static string MmSs(int seconds)
     {
@@ -158,8 +158,8 @@ public static class MechCalText
 }
 
 /// <summary>Shared copy for the mechanism Overview card: the map values, the
-/// encoder detail line and the live mode detail. Pure formatting — AppKit
-/// calls it every poll, iOS will render the same strings.</summary>
+/// encoder detail line and the live mode detail. Pure formatting — the
+/// Overview calls it on every snapshot and diagnostics read.</summary>
 public static class MechOverviewText
 {
     /// <summary>"closed 1234 · open 14100 · 3 errors" from the homed range

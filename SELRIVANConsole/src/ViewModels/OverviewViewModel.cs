@@ -65,7 +65,7 @@ public partial class OverviewViewModel : ObservableObject
     [ObservableProperty] private bool _isFaultBusy;
     [ObservableProperty] private int _liveFault;
 
-    // ── MechController (V2) diagnostics — fed by the snapshot + 3 s READ ──
+    // ── Mechanical diagnostics — fed by the snapshot + 3 s E? read ──
     [ObservableProperty] private bool _isMech;
     [ObservableProperty] private string _bladeDegText = "—";
     [ObservableProperty] private string _encText = "—";
@@ -114,8 +114,8 @@ public partial class OverviewViewModel : ObservableObject
         // stale mech reading; entering it allows a fresh read on the next tick.
         if (!IsMech || state != ModuleSessionState.Application) ResetMech();
 
-        // The slow diagnostics poll (READ) runs only while a mech module is
-        // streaming — no I²C read behind the other modules' back.
+        // The slow diagnostics poll (E?) runs only while a mech module is
+        // streaming — no E? read behind the other modules' back.
         if (IsMech && state == ModuleSessionState.Application) StartDiagTimer();
         else StopDiagTimer();
 
@@ -270,7 +270,7 @@ public partial class OverviewViewModel : ObservableObject
         await RefreshFaultsAsync();
     }
 
-    // ── MechController V2 ──────────────────────────────────────────────
+    // ── Mechanical ─────────────────────────────────────────────────────
 
     private void OnMechSnapshot(TelemetrySnapshot snap)
     {

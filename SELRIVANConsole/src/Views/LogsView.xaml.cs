@@ -95,7 +95,7 @@ public partial class LogsView : UserControl
     {
         var plt = PlotControl.Plot;
 
-        // SELRIVAN palette (DESIGN.md): #0D0F12 surface, #0A0C0F data background,
+        // SELRIVAN palette: #0D0F12 surface, #0A0C0F data background,
         // #1E293B grid lines, #FF2D2D cursor.
         plt.FigureBackground.Color = Color.FromHex("#0D0F12");
         plt.DataBackground.Color = Color.FromHex("#0A0C0F");

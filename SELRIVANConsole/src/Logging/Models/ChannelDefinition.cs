@@ -36,7 +36,7 @@ public sealed class ChannelDefinition
     /// <summary>Hex string for the color, e.g. "#34D399".</summary>
     public string ColorHex => $"#{Color.R:X2}{Color.G:X2}{Color.B:X2}";
 
-    /// <summary>The 4-stroke channel list.</summary>
+    /// <summary>The Hellcat channel list.</summary>
     public static IReadOnlyList<ChannelDefinition> All { get; } = Build();
 
     /// <summary>The Mech channel list. <paramref name="legacyThermal"/> selects the fw ≤ 1.0.1
