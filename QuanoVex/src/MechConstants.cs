@@ -48,10 +48,14 @@ namespace QuanoVex
 
         /// <summary>Degrees to whole count, rounded half-up to a tenth first.</summary>
         public static int DegSettingToCounts(float deg)
+            // Degrees are snapped to tenths first, so 1.1f becomes 11 → 7 counts and 2.5f
+            // becomes 25 → (54600 + 1800) / 3600 = 15 counts.
             => Deg10ToCounts((int)MathF.Floor(deg * 10f + 0.5f));
 
         /// <summary>Count → degrees (pair of <see cref="DegSettingToCounts"/>).</summary>
         public static float CountsToDeg(float counts, int cpr = DefaultCountsPerRev)
+            // A non-positive cpr returns 0 instead of dividing by zero. 7 counts at 2184 CPR
+            // is about 1.154°.
             => cpr <= 0 ? 0f : counts * 360f / cpr;
     }
 
@@ -72,14 +76,10 @@ namespace QuanoVex
             // still maps to Hold.
             switch ((s ?? "").Trim().ToUpperInvariant())
             {
-                // Degrees are snapped to tenths first, so 1.1f becomes 11 → 7 counts and 2.5f
-                // becomes 25 → (54600 + 1800) / 3600 = 15 counts.
                 case "OFF": return MechCalState.Off;
                 case "ARM": return MechCalState.Arm;
                 case "BLOCKED": return MechCalState.Blocked;
                 case "SEAT": return MechCalState.Seat;
-                // A non-positive cpr returns 0 instead of dividing by zero. 7 counts at 2184 CPR
-                // is about 1.154°.
                 case "HOLD": return MechCalState.Hold;
                 case "DONE": return MechCalState.Done;
                 case "TIMEOUT": return MechCalState.Timeout;
